@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -139,10 +140,109 @@ namespace SqlServerStandIn
                     string sql = Encoding.Unicode.GetString(message, headers, message.Length - headers);
                     Run(w, () => _engine.Execute(sql, null));
                     break;
+                case 0x03:
+                    Run(w, () => Call(message));
+                    break;
                 case 0x06:
                     WriteDone(w, 0xFD, 0x20, 0, 0);
                     break;
             }
+        }
+
+        /// <summary>
+        /// An RPC: sp_executesql runs its statement, the first parameter, with the values that
+        /// follow the declarations bound under their names.
+        /// </summary>
+        private List<ResultSet> Call(byte[] message)
+        {
+            BinaryReader r = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
+            r.ReadBytes(r.ReadInt32() - 4);
+            ushort nameLength = r.ReadUInt16();
+            if (nameLength != 0xFFFF || r.ReadUInt16() != 10)
+                throw new NotSupportedException("Only sp_executesql is served.");
+            r.ReadUInt16();
+
+            List<object> unnamed = new List<object>();
+            Dictionary<string, object> values = new Dictionary<string, object>();
+            while (r.BaseStream.Position < r.BaseStream.Length)
+            {
+                string name = new string(r.ReadChars(r.ReadByte()));
+                r.ReadByte();
+                object value = ReadValue(r);
+                if (name == string.Empty)
+                    unnamed.Add(value);
+                else
+                    values[name] = value;
+            }
+            return _engine.Execute((string)unnamed[0], values);
+        }
+
+        private static object ReadValue(BinaryReader r)
+        {
+            byte type = r.ReadByte();
+            if (type == 0xE7 || type == 0xA5)
+            {
+                ushort max = r.ReadUInt16();
+                if (type == 0xE7)
+                    r.ReadBytes(Collation.Length);
+                byte[] data = max == 0xFFFF ? ReadChunks(r) : ReadBytesOrNull(r, r.ReadUInt16());
+                return type == 0xA5 || data == null ? data : (object)Encoding.Unicode.GetString(data);
+            }
+            if (type == 0x63)
+            {
+                r.ReadUInt32();
+                r.ReadBytes(Collation.Length);
+                return Encoding.Unicode.GetString(r.ReadBytes(r.ReadInt32()));
+            }
+
+            r.ReadByte();
+            byte scale = 0;
+            if (type == 0x6C || type == 0x6A)
+            {
+                r.ReadByte();
+                scale = r.ReadByte();
+            }
+            byte length = r.ReadByte();
+            if (length == 0)
+                return null;
+            byte[] v = new byte[17];
+            r.Read(v, 0, length);
+            switch (type)
+            {
+                case 0x26:
+                    return length == 1 ? v[0] : length == 2 ? BitConverter.ToInt16(v, 0) : length == 4 ? BitConverter.ToInt32(v, 0) : (object)BitConverter.ToInt64(v, 0);
+                case 0x68:
+                    return v[0] != 0;
+                case 0x6D:
+                    return length == 4 ? BitConverter.ToSingle(v, 0) : BitConverter.ToDouble(v, 0);
+                case 0x6F:
+                    return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(v, 0)).AddMilliseconds(BitConverter.ToUInt32(v, 4) / 0.3);
+                case 0x24:
+                    return new Guid(v.Take(16).ToArray());
+                case 0x6C:
+                case 0x6A:
+                    return new decimal(BitConverter.ToInt32(v, 1), BitConverter.ToInt32(v, 5), BitConverter.ToInt32(v, 9), v[0] == 0, scale);
+            }
+            throw new NotSupportedException("Type 0x" + type.ToString("X2") + " is not served.");
+        }
+
+        private static byte[] ReadBytesOrNull(BinaryReader r, int length)
+        {
+            return length == 0xFFFF ? null : r.ReadBytes(length);
+        }
+
+        /// <summary>
+        /// A value of a (max) type: u64 total length, then chunks of u32 length and data up to an
+        /// empty one.
+        /// </summary>
+        private static byte[] ReadChunks(BinaryReader r)
+        {
+            if (r.ReadUInt64() == ulong.MaxValue)
+                return null;
+            MemoryStream data = new MemoryStream();
+            for (int length; (length = r.ReadInt32()) != 0; )
+                data.Write(r.ReadBytes(length), 0, length);
+            return data.ToArray();
         }
 
         /// <summary>
@@ -221,14 +321,15 @@ namespace SqlServerStandIn
                 else if (type == typeof(Guid))
                     w.Write(new byte[] { 0x24, 16 });
                 else if (type == typeof(byte[]))
-                    w.Write(new byte[] { 0xA5, 0x40, 0x1F });
+                    w.Write(new byte[] { 0xA5, 0xFF, 0xFF });
                 else
                 {
-                    w.Write(new byte[] { 0xE7, 0x40, 0x1F });
+                    w.Write(new byte[] { 0xE7, 0xFF, 0xFF });
                     w.Write(Collation);
                 }
-                w.Write((byte)set.Names[i].Length);
-                w.Write(set.Names[i].ToCharArray());
+                string name = set.Names[i].Length > 128 ? set.Names[i].Substring(0, 128) : set.Names[i];
+                w.Write((byte)name.Length);
+                w.Write(name.ToCharArray());
             }
 
             foreach (object[] row in set.Rows)
@@ -246,11 +347,10 @@ namespace SqlServerStandIn
 
         private static void WriteValue(BinaryWriter w, Type type, int scale, object value)
         {
-            bool longLength = type == typeof(byte[]) || !(type.IsValueType);
             if (value == null || value is DBNull)
             {
-                if (longLength)
-                    w.Write((ushort)0xFFFF);
+                if (type == typeof(byte[]) || !type.IsValueType)
+                    w.Write(ulong.MaxValue);
                 else
                     w.Write((byte)0);
             }
@@ -289,16 +389,17 @@ namespace SqlServerStandIn
                 w.Write((byte)16);
                 w.Write(((Guid)value).ToByteArray());
             }
-            else if (type == typeof(byte[]))
-            {
-                w.Write((ushort)((byte[])value).Length);
-                w.Write((byte[])value);
-            }
             else
             {
-                string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
-                w.Write((ushort)(2 * text.Length));
-                w.Write(text.ToCharArray());
+                // (max) types: the total length, the data as one chunk, and an empty chunk.
+                byte[] data = value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+                w.Write((ulong)data.Length);
+                if (data.Length > 0)
+                {
+                    w.Write(data.Length);
+                    w.Write(data);
+                }
+                w.Write(0);
             }
         }
     }

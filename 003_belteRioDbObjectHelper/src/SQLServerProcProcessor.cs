@@ -240,9 +240,8 @@ namespace belteRio.DbObjectHelper
 
                 // Xpath to find a table definition
                 string xpath = @"/xs:schema/xs:element[@msdata:IsDataSet = 'true']";
-                // Matches only the element named exactly "Table", so a second result set named
-                // "Table1" is not collected.
-                string xpathResultTable = @".//xs:element[@name='Table']";
+                // Every result table: Fill names them Table, Table1 and so on.
+                string xpathResultTable = @"./xs:complexType/xs:choice/xs:element";
                 // Columns sit as a sequence under the table's complex type, in result column
                 // order.
                 string xpathResultField = @"./xs:complexType/xs:sequence/xs:element";

@@ -2,6 +2,7 @@
 // the catalogue that SQL Server would hold for the procedures created through it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -25,6 +26,21 @@ namespace SqlServerStandIn
         public List<object[]> Rows { get; private set; }
     }
 
+    /// <summary>
+    /// A created procedure: its body and each parameter's default value, in declared order.
+    /// </summary>
+    public class Procedure
+    {
+        public Procedure(string body)
+        {
+            Body = body;
+            Defaults = new List<KeyValuePair<string, object>>();
+        }
+
+        public string Body { get; private set; }
+        public List<KeyValuePair<string, object>> Defaults { get; private set; }
+    }
+
     public class SqliteEngine
     {
         // name, xtype and length in bytes of each SQL Server type; xusertype is the xtype but for sysname.
@@ -39,10 +55,11 @@ namespace SqlServerStandIn
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private static readonly Regex ParameterDeclaration = new Regex(
-            @"(@\w+)\s+(\w+)\s*(?:\(\s*(max|\d+)[^)]*\))?\s*(?:=\s*('(?:[^']|'')*'|[^\s,)]+))?\s*(OUT(?:PUT)?\b)?",
+            @"(@\w+)\s+(\w+)\s*(?:\(\s*(max|\d+)[^)]*\))?\s*(?:=\s*(N?'(?:[^']|'')*'|[^\s,)]+))?\s*(OUT(?:PUT)?\b)?",
             RegexOptions.IgnoreCase);
 
         private readonly SqliteConnection _db = new SqliteConnection("Data Source=:memory:");
+        private readonly Dictionary<string, Procedure> _procedures = new Dictionary<string, Procedure>(StringComparer.OrdinalIgnoreCase);
         private int _lastObjectId = 1000;
 
         public SqliteEngine()
@@ -74,15 +91,37 @@ namespace SqlServerStandIn
                 if (create.Success)
                 {
                     AddProcedure(create.Groups[1].Success ? create.Groups[1].Value : create.Groups[2].Value,
-                        create.Groups[3].Value);
+                        create.Groups[3].Value, create.Groups[4].Value);
                     return new List<ResultSet>();
                 }
                 return Query(sql, values);
             }
         }
 
-        private void AddProcedure(string name, string declarations)
+        /// <summary>
+        /// Runs a kept procedure's body with its parameters bound: the values sent, else the
+        /// declared defaults, else NULL. Null when there is no such procedure.
+        /// </summary>
+        public List<ResultSet> ExecuteProcedure(string name, IDictionary<string, object> values)
         {
+            lock (_db)
+            {
+                Procedure procedure;
+                if (!_procedures.TryGetValue(Regex.Replace(name, @"^\[?dbo\]?\.|[\[\]]", string.Empty), out procedure))
+                    return null;
+                Dictionary<string, object> bound = new Dictionary<string, object>();
+                foreach (KeyValuePair<string, object> parameter in procedure.Defaults)
+                {
+                    object value;
+                    bound[parameter.Key] = values.TryGetValue(parameter.Key, out value) ? value : parameter.Value;
+                }
+                return Query(procedure.Body, bound);
+            }
+        }
+
+        private void AddProcedure(string name, string declarations, string body)
+        {
+            Procedure procedure = new Procedure(body);
             int id = ++_lastObjectId;
             Command("INSERT INTO dbo.sysobjects VALUES (?, ?, 'P')", id, name).ExecuteNonQuery();
             int colid = 0;
@@ -106,7 +145,23 @@ namespace SqlServerStandIn
 
                 Command("INSERT INTO dbo.syscolumns VALUES (?, ?, ?, ?, ?, ?, ?, ?)", id, parameter.Groups[1].Value, ++colid,
                     type[0], type[1], length, parameter.Groups[5].Success ? 1 : 0, parameter.Groups[4].Success ? 1 : 0).ExecuteNonQuery();
+                procedure.Defaults.Add(new KeyValuePair<string, object>(parameter.Groups[1].Value, Literal(parameter.Groups[4].Value)));
             }
+            _procedures[name] = procedure;
+        }
+
+        /// <summary>
+        /// A default as written: a quoted string, a number, or NULL (also for none).
+        /// </summary>
+        private static object Literal(string text)
+        {
+            if (text.EndsWith("'"))
+            {
+                int start = text.IndexOf('\'') + 1;
+                return text.Substring(start, text.Length - start - 1).Replace("''", "'");
+            }
+            decimal number;
+            return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? (object)number : null;
         }
 
         private List<ResultSet> Query(string sql, IDictionary<string, object> values)

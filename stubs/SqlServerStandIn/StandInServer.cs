@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -138,10 +139,11 @@ namespace SqlServerStandIn
                 case 0x01:
                     int headers = BitConverter.ToInt32(message, 0);
                     string sql = Encoding.Unicode.GetString(message, headers, message.Length - headers);
-                    Run(w, () => _engine.Execute(sql, null));
+                    Run(w, () => _engine.Execute(sql, null), false);
                     break;
                 case 0x03:
-                    Run(w, () => Call(message));
+                    // A procedure is called by name; sp_executesql by its number after FF FF.
+                    Run(w, () => Call(message), BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0)) != 0xFFFF);
                     break;
                 case 0x06:
                     WriteDone(w, 0xFD, 0x20, 0, 0);
@@ -150,31 +152,38 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// An RPC: sp_executesql runs its statement, the first parameter, with the values that
-        /// follow the declarations bound under their names.
+        /// An RPC: a procedure runs with the values sent, less those flagged as default; 
+        /// sp_executesql runs its statement, the first parameter, with the values that follow the
+        /// declarations bound under their names.
         /// </summary>
         private List<ResultSet> Call(byte[] message)
         {
             BinaryReader r = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
             r.ReadBytes(r.ReadInt32() - 4);
             ushort nameLength = r.ReadUInt16();
-            if (nameLength != 0xFFFF || r.ReadUInt16() != 10)
+            string procedure = nameLength == 0xFFFF ? null : new string(r.ReadChars(nameLength));
+            if (procedure == null && r.ReadUInt16() != 10)
                 throw new NotSupportedException("Only sp_executesql is served.");
             r.ReadUInt16();
 
             List<object> unnamed = new List<object>();
-            Dictionary<string, object> values = new Dictionary<string, object>();
+            Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             while (r.BaseStream.Position < r.BaseStream.Length)
             {
                 string name = new string(r.ReadChars(r.ReadByte()));
-                r.ReadByte();
+                bool isDefault = (r.ReadByte() & 0x02) != 0;
                 object value = ReadValue(r);
                 if (name == string.Empty)
                     unnamed.Add(value);
-                else
+                else if (!isDefault)
                     values[name] = value;
             }
-            return _engine.Execute((string)unnamed[0], values);
+            if (procedure == null)
+                return _engine.Execute((string)unnamed[0], values);
+            List<ResultSet> sets = _engine.ExecuteProcedure(procedure, values);
+            if (sets == null)
+                throw new ExternalException("Could not find stored procedure '" + procedure + "'.", 2812);
+            return sets;
         }
 
         private static object ReadValue(BinaryReader r)
@@ -246,9 +255,10 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Writes every result set of a batch, each ended by DONE; an error becomes an ERROR token.
+        /// Writes every result set, each ended by DONE, or by DONEINPROC in a procedure, which ends
+        /// with RETURNSTATUS 0 and DONEPROC; an error becomes an ERROR token.
         /// </summary>
-        private static void Run(BinaryWriter w, Func<List<ResultSet>> execute)
+        private static void Run(BinaryWriter w, Func<List<ResultSet>> execute, bool procedure)
         {
             try
             {
@@ -256,14 +266,20 @@ namespace SqlServerStandIn
                 for (int i = 0; i < sets.Count; i++)
                 {
                     WriteResultSet(w, sets[i]);
-                    WriteDone(w, 0xFD, i < sets.Count - 1 ? 0x11 : 0x10, 0xC1, sets[i].Rows.Count);
+                    WriteDone(w, (byte)(procedure ? 0xFF : 0xFD), procedure || i < sets.Count - 1 ? 0x11 : 0x10, 0xC1, sets[i].Rows.Count);
                 }
-                if (sets.Count == 0)
+                if (procedure)
+                {
+                    w.Write((byte)0x79);
+                    w.Write(0);
+                    WriteDone(w, 0xFE, 0, 0, 0);
+                }
+                else if (sets.Count == 0)
                     WriteDone(w, 0xFD, 0, 0, 0);
             }
             catch (Exception err)
             {
-                WriteError(w, 50000, err.Message);
+                WriteError(w, err.GetType() == typeof(ExternalException) ? ((ExternalException)err).ErrorCode : 50000, err.Message);
             }
         }
 

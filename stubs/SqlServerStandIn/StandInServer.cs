@@ -152,7 +152,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// An RPC: a procedure runs with the values sent, less those flagged as default; 
+        /// An RPC: a procedure runs with the values sent, less those flagged as default;
         /// sp_executesql runs its statement, the first parameter, with the values that follow the
         /// declarations bound under their names.
         /// </summary>

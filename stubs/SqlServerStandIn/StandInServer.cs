@@ -326,8 +326,8 @@ namespace SqlServerStandIn
                     }
                     w.Write(new byte[] { 0x6C, 17, 38, (byte)scales[i] });
                 }
-                else if (type == typeof(byte) || type == typeof(short) || type == typeof(int) || type == typeof(long))
-                    w.Write(new byte[] { 0x26, (byte)SizeOf(type) });
+                else if (IntegerSize(type) > 0)
+                    w.Write(new byte[] { 0x26, (byte)IntegerSize(type) });
                 else if (type == typeof(bool))
                     w.Write(new byte[] { 0x68, 1 });
                 else if (type == typeof(double) || type == typeof(float))
@@ -356,16 +356,19 @@ namespace SqlServerStandIn
             }
         }
 
-        private static int SizeOf(Type type)
+        /// <summary>
+        /// The size in bytes of an integer type; 0 for any other type.
+        /// </summary>
+        private static int IntegerSize(Type type)
         {
-            return type == typeof(byte) ? 1 : type == typeof(short) ? 2 : type == typeof(int) ? 4 : 8;
+            return type == typeof(byte) ? 1 : type == typeof(short) ? 2 : type == typeof(int) ? 4 : type == typeof(long) ? 8 : 0;
         }
 
         private static void WriteValue(BinaryWriter w, Type type, int scale, object value)
         {
             if (value == null || value is DBNull)
             {
-                if (type == typeof(byte[]) || !type.IsValueType)
+                if (!type.IsValueType)
                     w.Write(ulong.MaxValue);
                 else
                     w.Write((byte)0);
@@ -380,9 +383,9 @@ namespace SqlServerStandIn
                 w.Write(bits[2]);
                 w.Write(0);
             }
-            else if (type == typeof(byte) || type == typeof(short) || type == typeof(int) || type == typeof(long))
+            else if (IntegerSize(type) > 0)
             {
-                int size = SizeOf(type);
+                int size = IntegerSize(type);
                 w.Write((byte)size);
                 w.Write(BitConverter.GetBytes(Convert.ToInt64(value)), 0, size);
             }

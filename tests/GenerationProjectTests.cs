@@ -26,12 +26,13 @@ namespace belteRio.Tests
         public void TemplateToRelativeAndBackChangeOnlyLocationsUnderTheBasePath()
         {
             GenerationProject project = NewProject(@"C:\gen\");
+            project.Templates.Add(new TemplateInfo("parent", "", @"C:\gen\sub\..\up.tpl"));
 
             project.TemplateToRelative();
-            Assert.Equal(new[] { @".\templates\proc.tpl", @"D:\other\table.tpl" }, Locations(project));
+            Assert.Equal(new[] { @".\templates\proc.tpl", @"D:\other\table.tpl", @".\sub\..\up.tpl" }, Locations(project));
 
             project.RelativeToTemplate();
-            Assert.Equal(new[] { @"C:\gen\templates\proc.tpl", @"D:\other\table.tpl" }, Locations(project));
+            Assert.Equal(new[] { @"C:\gen\templates\proc.tpl", @"D:\other\table.tpl", @"C:\gen\sub\..\up.tpl" }, Locations(project));
             Assert.Equal("inside", project.Templates[0].ToString());
             Assert.Equal("local", project.Connections[0].ToString());
         }

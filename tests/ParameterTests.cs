@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using belteRio.DbObjectHelper;
 using Xunit;
 
@@ -61,6 +63,12 @@ namespace belteRio.Tests
             Assert.False(rows.FindSqlParameterData("@Missing", out data));
             Assert.Null(data);
             Assert.Equal(new[] { "@Id" }, rows.GetRequiredParameters().Select(d => d.Name));
+
+            XmlSerializer serializer = new XmlSerializer(typeof(SqlParameterCollection));
+            StringWriter xml = new StringWriter();
+            serializer.Serialize(xml, rows);
+            SqlParameterCollection read = (SqlParameterCollection)serializer.Deserialize(new StringReader(xml.ToString()));
+            Assert.Equal(new[] { "@Id" }, read.GetRequiredParameters().Select(d => d.Name));
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace belteRio.DbInsertHelper
                 if (origPath.StartsWith(@".\"))
                 {
                     // Strip out ".\" and replace with the base path.
-                    origPath = origPath.Replace(@".\", _basePath);
+                    origPath = _basePath + origPath.Substring(2);
                     ti.Location = origPath;
                 }
             }

@@ -130,9 +130,10 @@ namespace belteRio.DbObjectHelper
                 {
                     string strId = "variablename";
                     string strName = dr["name"].ToString();
-                    // The cast needs the "type" column to come back as a byte; any other type
-                    // throws and ends the loop through the catch.
-                    byte bType = (byte)dr["type"];
+                    // The cast needs the "Type" column (the aliased xtype, not syscolumns' own
+                    // "type") to come back as a byte; any other type throws and ends the loop
+                    // through the catch.
+                    byte bType = (byte)dr["Type"];
                     int nType = System.Convert.ToInt32(bType);
                     string strType = SqlTypeFromInt(nType).ToString();
                     string strOutParam = dr["isoutparam"].ToString();
@@ -400,10 +401,10 @@ namespace belteRio.DbObjectHelper
                     strType = "DbType.Currency";
                     break;
                 case "float":
-                    strType = "DbType.Single";
+                    strType = "DbType.Double";
                     break;
                 case "real":
-                    strType = "DbType.Double";
+                    strType = "DbType.Single";
                     break;
                 case "datetime":
                     strType = "DbType.DateTime";
@@ -544,8 +545,8 @@ namespace belteRio.DbObjectHelper
                     break;
                 // VARIANT
                 case 98:
-                    // A null value gives a parameter with no value set.
-                    Object i98 = null;
+                    // DBNull sends NULL; a null value would leave the parameter unsent.
+                    Object i98 = DBNull.Value;
                     rval = new SqlParameter(pi.Name, i98);
                     break;
                 // BIT

@@ -25,10 +25,10 @@ namespace belteRio.DbObjectHelper
       }
 
       /// <summary>
-      /// Builds a fresh list on each read, so changes to the returned list never reach the stored
-      /// fields.
+      /// Builds a fresh array on each read, so changes to it never reach the stored fields; the XML
+      /// serializer hands the items it reads back through the setter.
       /// </summary>
-      public List<ParameterField> Fields
+      public ParameterField[] Fields
       {
          get 
          { 
@@ -43,7 +43,7 @@ namespace belteRio.DbObjectHelper
                }
             }
 
-            return fd; 
+            return fd.ToArray(); 
          }
          // Adds to the existing fields rather than replacing them, and throws on a repeated field
          // name.

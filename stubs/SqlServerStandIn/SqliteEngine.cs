@@ -43,12 +43,13 @@ namespace SqlServerStandIn
 
     public class SqliteEngine
     {
-        // name, xtype and length in bytes of each SQL Server type; xusertype is the xtype but for sysname.
-        private const string TypeList = "image 34 16,text 35 16,uniqueidentifier 36 16,tinyint 48 1,smallint 52 2,int 56 4,"
-            + "smalldatetime 58 4,real 59 4,money 60 8,datetime 61 8,float 62 8,sql_variant 98 8016,ntext 99 16,"
-            + "bit 104 1,decimal 106 17,numeric 108 17,smallmoney 122 4,bigint 127 8,varbinary 165 8000,"
-            + "varchar 167 8000,binary 173 8000,char 175 8000,timestamp 189 8,nvarchar 231 8000,nchar 239 8000,"
-            + "xml 241 -1,sysname 231 256";
+        // name, xtype, length in bytes and the older storage code ("type") that syscolumns also holds
+        // for a parameter of each SQL Server type; xusertype is the xtype but for sysname.
+        private const string TypeList = "image 34 16 34,text 35 16 35,uniqueidentifier 36 16 37,tinyint 48 1 38,"
+            + "smallint 52 2 38,int 56 4 38,smalldatetime 58 4 111,real 59 4 109,money 60 8 110,datetime 61 8 111,"
+            + "float 62 8 109,sql_variant 98 8016 39,ntext 99 16 35,bit 104 1 50,decimal 106 17 106,numeric 108 17 108,"
+            + "smallmoney 122 4 110,bigint 127 8 38,varbinary 165 8000 37,varchar 167 8000 39,binary 173 8000 45,"
+            + "char 175 8000 47,timestamp 189 8 45,nvarchar 231 8000 39,nchar 239 8000 47,xml 241 -1 35,sysname 231 256 39";
 
         private static readonly Regex CreateProcedure = new Regex(
             @"^\s*CREATE\s+PROC(?:EDURE)?\s+(?:\[?dbo\]?\s*\.\s*)?(?:\[([^\]]+)\]|(\w+))(.*?)\bAS\b(.*)$",
@@ -68,14 +69,14 @@ namespace SqlServerStandIn
             Command("ATTACH DATABASE ':memory:' AS dbo;"
                 + "CREATE TABLE dbo.sysobjects(id int, name nvarchar, type nvarchar);"
                 + "CREATE TABLE dbo.syscolumns(id int, name nvarchar, colid smallint, xtype tinyint, xusertype smallint,"
-                + " length smallint, isoutparam int, isnullable int);"
+                + " length smallint, isoutparam int, isnullable int, type tinyint);"
                 + "CREATE INDEX dbo.syscolumns_order ON syscolumns(id, colid);"
-                + "CREATE TABLE dbo.systypes(name nvarchar, xtype tinyint, xusertype smallint, length smallint)").ExecuteNonQuery();
+                + "CREATE TABLE dbo.systypes(name nvarchar, xtype tinyint, xusertype smallint, length smallint, type tinyint)").ExecuteNonQuery();
             foreach (string type in TypeList.Split(','))
             {
                 string[] parts = type.Split(' ');
-                Command("INSERT INTO dbo.systypes VALUES (?, ?, ?, ?)", parts[0], parts[1],
-                    parts[0] == "sysname" ? "256" : parts[1], parts[2]).ExecuteNonQuery();
+                Command("INSERT INTO dbo.systypes VALUES (?, ?, ?, ?, ?)", parts[0], parts[1],
+                    parts[0] == "sysname" ? "256" : parts[1], parts[2], parts[3]).ExecuteNonQuery();
             }
         }
 
@@ -129,11 +130,11 @@ namespace SqlServerStandIn
             {
                 string typeName = parameter.Groups[2].Value.ToLowerInvariant();
                 object[] type = null;
-                using (SqliteDataReader reader = Command("SELECT xtype, xusertype, length FROM dbo.systypes WHERE name = ?", typeName).ExecuteReader())
+                using (SqliteDataReader reader = Command("SELECT xtype, xusertype, length, type FROM dbo.systypes WHERE name = ?", typeName).ExecuteReader())
                 {
                     if (!reader.Read())
                         throw new InvalidOperationException("Column, parameter, or variable " + parameter.Groups[1].Value + ": Cannot find data type " + typeName + ".");
-                    type = new object[3];
+                    type = new object[4];
                     reader.GetValues(type);
                 }
 
@@ -143,8 +144,8 @@ namespace SqlServerStandIn
                 if (Convert.ToInt32(length) == 8000 && size != string.Empty)
                     length = size.ToLowerInvariant() == "max" ? -1 : int.Parse(size) * (typeName.StartsWith("n") ? 2 : 1);
 
-                Command("INSERT INTO dbo.syscolumns VALUES (?, ?, ?, ?, ?, ?, ?, ?)", id, parameter.Groups[1].Value, ++colid,
-                    type[0], type[1], length, parameter.Groups[5].Success ? 1 : 0, parameter.Groups[4].Success ? 1 : 0).ExecuteNonQuery();
+                Command("INSERT INTO dbo.syscolumns VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", id, parameter.Groups[1].Value, ++colid,
+                    type[0], type[1], length, parameter.Groups[5].Success ? 1 : 0, parameter.Groups[4].Success ? 1 : 0, type[3]).ExecuteNonQuery();
                 procedure.Defaults.Add(new KeyValuePair<string, object>(parameter.Groups[1].Value, Literal(parameter.Groups[4].Value)));
             }
             _procedures[name] = procedure;

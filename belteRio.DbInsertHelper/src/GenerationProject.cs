@@ -44,7 +44,7 @@ namespace belteRio.DbInsertHelper
         {
             // An empty base path would match every location through StartsWith, so the paths are
             // left unchanged instead.
-            if (_basePath == string.Empty || _basePath == "")
+            if (_basePath == string.Empty)
             {
                 return;
             }
@@ -73,7 +73,7 @@ namespace belteRio.DbInsertHelper
         {
             // Without a base path there is nothing to rebuild absolute locations from, so relative
             // ones stay as they are.
-            if (_basePath == string.Empty || _basePath == "")
+            if (_basePath == string.Empty)
             {
                 return;
             }

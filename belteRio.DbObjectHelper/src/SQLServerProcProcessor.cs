@@ -514,8 +514,7 @@ namespace belteRio.DbObjectHelper
                     break;
                 // REAL
                 case 59:
-                    Single i59 = 1f;
-                    rval = new SqlParameter(pi.Name, i59);
+                    rval = new SqlParameter(pi.Name, 1f);
                     break;
                 // MONEY
                 case 60:
@@ -528,8 +527,7 @@ namespace belteRio.DbObjectHelper
                     break;
                 // FLOAT
                 case 62:
-                    float i62 = 1f;
-                    rval = new SqlParameter(pi.Name, i62);
+                    rval = new SqlParameter(pi.Name, 1f);
                     break;
                 // NTEXT
                 case 99:
@@ -546,8 +544,7 @@ namespace belteRio.DbObjectHelper
                 // VARIANT
                 case 98:
                     // DBNull sends NULL; a null value would leave the parameter unsent.
-                    Object i98 = DBNull.Value;
-                    rval = new SqlParameter(pi.Name, i98);
+                    rval = new SqlParameter(pi.Name, DBNull.Value);
                     break;
                 // BIT
                 case 104:
